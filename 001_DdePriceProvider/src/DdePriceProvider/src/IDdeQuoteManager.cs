@@ -1,0 +1,16 @@
+namespace DDE.PriceProvider;
+
+using DDE.Api;
+
+using DdeQuoteSnapshot = DDE.Api.DdeQuoteSnapshot;
+
+internal interface IDdeQuoteManager
+{
+    event EventHandler<DdeQuoteSnapshot> QuoteReceived;
+    event EventHandler<DdeServerHealthChangedEventArgs> DdeServerHealthChanged;
+
+    Task<DdeSubscriptionResult> SubscribeAsync(string contract, string explicitSymbol);
+    Task RetireContractAsync(string contract);
+    bool TryGetSnapshotBySymbol(string symbol, out DdeQuoteSnapshot snapshot);
+    DdeQuoteHealthSummary GetHealthSummary();
+}
