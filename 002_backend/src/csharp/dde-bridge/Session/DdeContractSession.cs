@@ -52,15 +52,17 @@ public sealed class DdeContractSession : IDdeContractSession
             SingleWriter = false,
             FullMode = BoundedChannelFullMode.DropOldest
         });
-        Snapshot = new DdeQuoteSnapshot
-        {
-            Contract = contract.Contract,
-            Symbol = contract.ProviderSymbol,
-            DaysToExpiry = contract.DaysToExpiry,
-            Status = "等待訂閱"
-        };
+        Snapshot = CreateSnapshot(contract);
         _updateWorker = Task.Run(() => ProcessUpdatesAsync(_workerShutdown.Token));
     }
+
+    internal static DdeQuoteSnapshot CreateSnapshot(DdeContractInfo contract) => new DdeQuoteSnapshot
+    {
+        Contract = contract.Contract,
+        Symbol = contract.ProviderSymbol,
+        DaysToExpiry = contract.DaysToExpiry,
+        Status = "等待訂閱"
+    };
 
     public event EventHandler<DdeQuoteSnapshot>? QuoteReceived;
     public DdeContractInfo Contract { get; }
@@ -280,35 +282,41 @@ public sealed class DdeContractSession : IDdeContractSession
         DdeQuoteSnapshot snapshot;
         lock (_snapshotSync)
         {
-            Snapshot.DaysToExpiry = Contract.DaysToExpiry;
-            Snapshot.ReceivedAt = receivedAt;
-            if (!isRequest) Snapshot.LastHotlinkAt = receivedAt;
-            Snapshot.Status = isRequest ? "已取得快照" : "報價中";
-            Snapshot.IsRequest = isRequest;
-            Snapshot.IsStatusOnly = false;
-            Snapshot.CurrentField = field;
-            Snapshot.CurrentLast = null;
-            Snapshot.CurrentTotalVolume = null;
-            switch (field)
-            {
-                case DdeQuoteField.Bid: Snapshot.Bid = ParseDecimal(value); break;
-                case DdeQuoteField.Ask: Snapshot.Ask = ParseDecimal(value); break;
-                case DdeQuoteField.Last:
-                    Snapshot.Last = ParseDecimal(value);
-                    if (!isRequest) Snapshot.CurrentLast = Snapshot.Last;
-                    break;
-                case DdeQuoteField.Open: Snapshot.Open = ParseDecimal(value); break;
-                case DdeQuoteField.PreviousClose: Snapshot.PreviousClose = ParseDecimal(value); break;
-                case DdeQuoteField.Change: Snapshot.Change = ParseDecimal(value); break;
-                case DdeQuoteField.ChangePercent: Snapshot.ChangePercent = ParseDecimal(value.Replace("%", "", StringComparison.Ordinal)); break;
-                case DdeQuoteField.TotalVolume:
-                    Snapshot.TotalVolume = ParseLong(value);
-                    if (!isRequest) Snapshot.CurrentTotalVolume = Snapshot.TotalVolume;
-                    break;
-            }
-            snapshot = Snapshot.Clone();
+            snapshot = ApplyFieldUpdate(Snapshot, Contract, field, value, receivedAt, isRequest);
         }
         QuoteReceived?.Invoke(this, snapshot);
+    }
+
+    /// <summary>把一個欄位值寫進 snapshot 並回傳其副本；DdeSharedSubscription 共用同一規則。</summary>
+    internal static DdeQuoteSnapshot ApplyFieldUpdate(DdeQuoteSnapshot snapshot, DdeContractInfo contract, DdeQuoteField field, string value, DateTimeOffset receivedAt, bool isRequest)
+    {
+        snapshot.DaysToExpiry = contract.DaysToExpiry;
+        snapshot.ReceivedAt = receivedAt;
+        if (!isRequest) snapshot.LastHotlinkAt = receivedAt;
+        snapshot.Status = isRequest ? "已取得快照" : "報價中";
+        snapshot.IsRequest = isRequest;
+        snapshot.IsStatusOnly = false;
+        snapshot.CurrentField = field;
+        snapshot.CurrentLast = null;
+        snapshot.CurrentTotalVolume = null;
+        switch (field)
+        {
+            case DdeQuoteField.Bid: snapshot.Bid = ParseDecimal(value); break;
+            case DdeQuoteField.Ask: snapshot.Ask = ParseDecimal(value); break;
+            case DdeQuoteField.Last:
+                snapshot.Last = ParseDecimal(value);
+                if (!isRequest) snapshot.CurrentLast = snapshot.Last;
+                break;
+            case DdeQuoteField.Open: snapshot.Open = ParseDecimal(value); break;
+            case DdeQuoteField.PreviousClose: snapshot.PreviousClose = ParseDecimal(value); break;
+            case DdeQuoteField.Change: snapshot.Change = ParseDecimal(value); break;
+            case DdeQuoteField.ChangePercent: snapshot.ChangePercent = ParseDecimal(value.Replace("%", "", StringComparison.Ordinal)); break;
+            case DdeQuoteField.TotalVolume:
+                snapshot.TotalVolume = ParseLong(value);
+                if (!isRequest) snapshot.CurrentTotalVolume = snapshot.TotalVolume;
+                break;
+        }
+        return snapshot.Clone();
     }
 
     private nint CreateStringHandle(string value)
