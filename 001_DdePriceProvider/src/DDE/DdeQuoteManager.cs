@@ -15,6 +15,7 @@ internal sealed class DdeQuoteManager : IDdeQuoteManager, IDisposable
     private readonly TimeProvider _timeProvider;
     private readonly DispatcherTimer _reconnectTimer;
     private readonly DispatcherTimer _hotlinkActivationTimer;
+    private readonly DispatcherTimer _ddeServerHealthTimer;
     private readonly Func<DdeContractInfo, IDdeContractSession> _sessionFactory;
     private readonly Action<string> _diagnosticLog;
     private readonly bool _usesSharedConversations;
@@ -61,6 +62,12 @@ internal sealed class DdeQuoteManager : IDdeQuoteManager, IDisposable
         };
         _hotlinkActivationTimer.Tick += HotlinkActivationTimer_Tick;
         _hotlinkActivationTimer.Start();
+        _ddeServerHealthTimer = new DispatcherTimer(DispatcherPriority.Background, dispatcher)
+        {
+            Interval = TimeSpan.FromSeconds(1)
+        };
+        _ddeServerHealthTimer.Tick += DdeServerHealthTimer_Tick;
+        _ddeServerHealthTimer.Start();
     }
 
     public event EventHandler<DdeQuoteSnapshot>? QuoteReceived;
@@ -792,6 +799,8 @@ internal sealed class DdeQuoteManager : IDdeQuoteManager, IDisposable
         _reconnectTimer.Tick -= ReconnectTimer_Tick;
         _hotlinkActivationTimer.Stop();
         _hotlinkActivationTimer.Tick -= HotlinkActivationTimer_Tick;
+        _ddeServerHealthTimer.Stop();
+        _ddeServerHealthTimer.Tick -= DdeServerHealthTimer_Tick;
 
         if (_usesSharedConversations)
         {

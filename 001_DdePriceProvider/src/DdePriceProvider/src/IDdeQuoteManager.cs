@@ -9,8 +9,8 @@ internal interface IDdeQuoteManager
     event EventHandler<DdeQuoteSnapshot> QuoteReceived;
     event EventHandler<DdeServerHealthChangedEventArgs> DdeServerHealthChanged;
 
-    Task<DdeSubscriptionResult> SubscribeAsync(string contract, string explicitSymbol);
+    Task<DdeSubscriptionResult> SubscribeAsync(string contract, string? explicitSymbol);
     Task RetireContractAsync(string contract);
-    bool TryGetSnapshotBySymbol(string symbol, out DdeQuoteSnapshot snapshot);
+    bool TryGetSnapshotBySymbol(string symbol, out DdeQuoteSnapshot? snapshot);
     DdeQuoteHealthSummary GetHealthSummary();
 }

@@ -14,8 +14,8 @@ internal static class ProviderIdentityRegistration
     private const string Broker = "DDE";
     private const string ApiName = "MMSDDE/FUSA";
     private const string Architecture = "x64";
-    private const string ProtocolName = "Ralrevel.PriceProvider";
-    private const int ProtocolMajor = 1;
+    internal const string ProtocolName = "Ralrevel.PriceProvider";
+    internal const int ProtocolMajor = 1;
     private const string RegistryRoot = @"Software\Ralrevel\PriceProviders";
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
