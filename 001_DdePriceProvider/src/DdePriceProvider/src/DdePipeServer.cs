@@ -74,14 +74,15 @@ internal sealed class DdePipeServer : IDisposable
     {
         while (!cancellationToken.IsCancellationRequested)
         {
-            var stream = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            NamedPipeServerStream? stream = null;
             try
             {
+                stream = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 await stream.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
             }
             catch (Exception exception)
             {
-                stream.Dispose();
+                stream?.Dispose();
                 if (!cancellationToken.IsCancellationRequested) _log("Pipe 停止接受連線：" + exception.Message);
                 return;
             }
@@ -98,7 +99,7 @@ internal sealed class DdePipeServer : IDisposable
                 _clients.Add(client);
             }
 
-            client.Send(Message("hello", new { protocolName = ProviderIdentityRegistration.ProtocolName, protocolMajor = ProviderIdentityRegistration.ProtocolMajor, providerId = "DDE", version = ProviderVersion }));
+            client.Send(Message("hello", new { protocolName = ProviderIdentityRegistration.ProtocolName, protocolMajor = ProviderIdentityRegistration.ProtocolMajor, providerId = ProviderIdentityRegistration.ProviderId, version = ProviderVersion }));
             ClientConnectionsChanged?.Invoke(this, EventArgs.Empty);
             _ = Task.Run(() => ServeClientAsync(client));
         }

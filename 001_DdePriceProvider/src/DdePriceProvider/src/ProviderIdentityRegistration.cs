@@ -9,7 +9,7 @@ namespace DDE.PriceProvider;
 
 internal static class ProviderIdentityRegistration
 {
-    private const string ProviderId = "DDE";
+    internal const string ProviderId = "DDE";
     private const string DisplayName = "精誠DDE";
     private const string Broker = "DDE";
     private const string ApiName = "MMSDDE/FUSA";
