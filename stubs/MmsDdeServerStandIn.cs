@@ -16,13 +16,12 @@ internal sealed class MmsDdeServerStandIn : IDdeConversationNative
     private readonly Dictionary<nint, string> _data = [];
     private int _nextInstanceId;
     private nint _nextHandle;
+    private bool _running = true;
 
     public MmsDdeServerStandIn(params string[] topics)
     {
         _topics = new HashSet<string>(topics, StringComparer.OrdinalIgnoreCase);
     }
-
-    public bool IsRunning { get; private set; } = true;
 
     // ---- server side: what the quote software does ----
 
@@ -43,7 +42,7 @@ internal sealed class MmsDdeServerStandIn : IDdeConversationNative
 
     public void StopServer()
     {
-        IsRunning = false;
+        _running = false;
         foreach (var conversation in _conversations.Values.ToArray())
         {
             _conversations.Remove(conversation.Handle);
@@ -51,7 +50,7 @@ internal sealed class MmsDdeServerStandIn : IDdeConversationNative
         }
     }
 
-    public void StartServer() => IsRunning = true;
+    public void StartServer() => _running = true;
 
     // ---- client side: DDEML ----
 
@@ -81,7 +80,7 @@ internal sealed class MmsDdeServerStandIn : IDdeConversationNative
         var instance = _instances[instanceId];
         var service = instance.Text(serviceHandle);
         var topic = instance.Text(topicHandle);
-        if (!IsRunning || !string.Equals(service, Service, StringComparison.OrdinalIgnoreCase) || topic is null || !_topics.Contains(topic))
+        if (!_running || !string.Equals(service, Service, StringComparison.OrdinalIgnoreCase) || topic is null || !_topics.Contains(topic))
         {
             instance.LastError = DdeNative.DMLERR_NO_CONV_ESTABLISHED;
             return 0;
