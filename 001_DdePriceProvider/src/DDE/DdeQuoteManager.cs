@@ -91,8 +91,8 @@ internal sealed class DdeQuoteManager : IDdeQuoteManager, IDisposable
         {
             if (_usesSharedConversations)
             {
-                return _sharedSubscriptions.Keys
-                    .Select(contract => DdeContractCatalog.Resolve(contract, null, null, false).Contract!)
+                return _sharedSubscriptions.Values
+                    .Select(subscription => subscription.Contract)
                     .OrderBy(contract => contract.Contract, StringComparer.OrdinalIgnoreCase)
                     .ToArray();
             }
@@ -206,12 +206,12 @@ internal sealed class DdeQuoteManager : IDdeQuoteManager, IDisposable
             ObjectDisposedException.ThrowIf(_disposed, this);
             if (_sessionsByContract.TryGetValue(contractInfo.Contract, out var residentSession))
             {
-                return Task.FromResult(new DdeSubscriptionResult(contractInfo.Contract, contractInfo.ProviderSymbol, residentSession.IsConnected, true));
+                return Task.FromResult(new DdeSubscriptionResult(contractInfo.Contract, residentSession.Contract.ProviderSymbol, residentSession.IsConnected, true));
             }
 
-            if (_pendingContracts.ContainsKey(contractInfo.Contract))
+            if (_pendingContracts.TryGetValue(contractInfo.Contract, out var pendingContract))
             {
-                return Task.FromResult(new DdeSubscriptionResult(contractInfo.Contract, contractInfo.ProviderSymbol, false, true));
+                return Task.FromResult(new DdeSubscriptionResult(contractInfo.Contract, pendingContract.ProviderSymbol, false, true));
             }
 
             _pendingContracts.Add(contractInfo.Contract, contractInfo);
@@ -266,7 +266,7 @@ internal sealed class DdeQuoteManager : IDdeQuoteManager, IDisposable
         {
             if (_sessionsByContract.TryGetValue(contractInfo.Contract, out var residentSession))
             {
-                return new DdeSubscriptionResult(contractInfo.Contract, contractInfo.ProviderSymbol, residentSession.IsConnected, true);
+                return new DdeSubscriptionResult(contractInfo.Contract, residentSession.Contract.ProviderSymbol, residentSession.IsConnected, true);
             }
         }
 
@@ -689,9 +689,9 @@ internal sealed class DdeQuoteManager : IDdeQuoteManager, IDisposable
     {
         _dispatcher.VerifyAccess();
         var conversation = GetOrCreateConversation(contractInfo.DdeTopic);
-        if (_sharedSubscriptions.TryGetValue(contractInfo.Contract, out _))
+        if (_sharedSubscriptions.TryGetValue(contractInfo.Contract, out var residentSubscription))
         {
-            return new DdeSubscriptionResult(contractInfo.Contract, contractInfo.ProviderSymbol, IsSharedContractConnected(contractInfo.Contract), true);
+            return new DdeSubscriptionResult(contractInfo.Contract, residentSubscription.Contract.ProviderSymbol, IsSharedContractConnected(contractInfo.Contract), true);
         }
 
         var subscription = new DdeSharedSubscription(conversation, contractInfo);

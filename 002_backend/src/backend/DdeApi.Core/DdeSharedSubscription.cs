@@ -14,6 +14,7 @@ internal sealed class DdeSharedSubscription
     }
 
     public event EventHandler<DdeQuoteSnapshot>? QuoteReceived;
+    public DdeContractInfo Contract => _contract;
     public DdeQuoteSnapshot Snapshot { get; }
 
     private void PublishFieldUpdate(DdeQuoteField field, string value, bool isRequest)
