@@ -233,8 +233,8 @@ internal sealed class DdeConversationCore : IDisposable
             return nint.Zero;
         }
 
-        var callbackType = uType & DdeNative.XTYP_TYPE_MASK;
-        if (callbackType == (DdeNative.XTYP_ADVDATA & DdeNative.XTYP_TYPE_MASK) && _hotlinksByHandle.TryGetValue(hsz2, out var hotlink))
+        var callbackType = uType & DdeNative.XTYP_MASK;
+        if (callbackType == (DdeNative.XTYP_ADVDATA & DdeNative.XTYP_MASK) && _hotlinksByHandle.TryGetValue(hsz2, out var hotlink))
         {
             var value = _native.ReadDataString(hData);
             if (!string.IsNullOrWhiteSpace(value))
@@ -246,7 +246,7 @@ internal sealed class DdeConversationCore : IDisposable
             return new nint(DdeNative.DDE_FACK);
         }
 
-        if (callbackType == (DdeNative.XTYP_DISCONNECT & DdeNative.XTYP_TYPE_MASK) && (hConv == nint.Zero || hConv == _conversationHandle))
+        if (callbackType == (DdeNative.XTYP_DISCONNECT & DdeNative.XTYP_MASK) && (hConv == nint.Zero || hConv == _conversationHandle))
         {
             _conversationHandle = nint.Zero;
             MarkHotlinksPending();

@@ -34,7 +34,6 @@ internal static class DdeNative
     public const int XTYP_ADVDATA = 0x4010;
     public const int XTYP_DISCONNECT = 0x80C2;
     public const int XTYP_MASK = 0x00F0;
-    public const int XTYP_TYPE_MASK = 0x00F0;
 
     public delegate nint DdeCallback(int uType, int uFmt, nint hConv, nint hsz1, nint hsz2, nint hData, nint dwData1, nint dwData2);
 
