@@ -11,7 +11,6 @@ namespace DDE.Api;
 public sealed class DdeContractSession : IDdeContractSession
 {
     private const int UpdateQueueCapacity = 8192;
-    private const int CodePageWinAnsi = 1004;
     private readonly string _service;
     private readonly string _topic;
     private readonly Action<string>? _diagnosticLog;
@@ -321,7 +320,7 @@ public sealed class DdeContractSession : IDdeContractSession
 
     private nint CreateStringHandle(string value)
     {
-        var handle = DdeNative.DdeCreateStringHandle(_instanceId, value, CodePageWinAnsi);
+        var handle = DdeNative.DdeCreateStringHandle(_instanceId, value, DdeNative.CP_WINANSI);
         if (handle == IntPtr.Zero)
             throw new DdeException("DDE 字串 handle 建立失敗：" + value, DdeNative.DdeGetLastError(_instanceId));
         return handle;
