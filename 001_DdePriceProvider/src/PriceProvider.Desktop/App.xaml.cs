@@ -29,7 +29,7 @@ public partial class App : Application
             return;
         }
 
-        _instanceMutex = new Mutex(true, "Global\\Ralrevel.PriceProvider.DDE.v1", out var createdNew);
+        _instanceMutex = new Mutex(true, ProviderInstance.MutexName, out var createdNew);
         if (!createdNew)
         {
             _instanceMutex.Dispose();

@@ -51,7 +51,7 @@ internal static class ProviderIdentityRegistration
         var manifestPath = Path.Combine(installedRoot, "provider.json");
         var json = CreateManifestJson(generatedAt, exePath, dataRoot);
         var sha256 = WriteManifest(manifestPath, json);
-        WriteRegistry(manifestPath, exePath, "Ralrevel.PriceProvider.DDE.v1", generatedAt, sha256);
+        WriteRegistry(manifestPath, exePath, DdePipeServer.PipeName, generatedAt, sha256);
     }
 
     internal static string CreateManifestJson(DateTimeOffset generatedAt, string exePath, string workingDirectory)
@@ -95,8 +95,8 @@ internal static class ProviderIdentityRegistration
             {
                 protocolName = ProtocolName,
                 protocolMajor = ProtocolMajor,
-                pipeName = "Ralrevel.PriceProvider.DDE.v1",
-                pipePath = @"\\.\pipe\Ralrevel.PriceProvider.DDE.v1"
+                pipeName = DdePipeServer.PipeName,
+                pipePath = @"\\.\pipe\" + DdePipeServer.PipeName
             },
             capabilities = new object[]
             {
