@@ -2,8 +2,6 @@ namespace DDE.PriceProvider;
 
 using DDE.Api;
 
-using DdeQuoteSnapshot = DDE.Api.DdeQuoteSnapshot;
-
 internal interface IDdeQuoteManager
 {
     event EventHandler<DdeQuoteSnapshot> QuoteReceived;

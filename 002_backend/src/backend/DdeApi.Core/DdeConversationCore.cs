@@ -298,8 +298,7 @@ internal sealed class DdeConversationCore : IDisposable
             return;
         }
 
-        var itemHandle = hotlink.ItemHandle;
-        var result = _native.ClientTransaction(nint.Zero, 0, _conversationHandle, itemHandle, DdeNative.CF_TEXT, DdeNative.XTYP_REQUEST, 1000);
+        var result = _native.ClientTransaction(nint.Zero, 0, _conversationHandle, hotlink.ItemHandle, DdeNative.CF_TEXT, DdeNative.XTYP_REQUEST, 1000);
         if (result != nint.Zero)
         {
             var value = _native.ReadDataString(result);
