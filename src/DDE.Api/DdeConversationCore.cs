@@ -220,10 +220,19 @@ internal sealed class DdeConversationCore : IDisposable
         }
 
         _instanceId = instanceId;
-        _initialized = true;
         _serviceHandle = _native.CreateStringHandle(_instanceId, _service);
         _topicHandle = _native.CreateStringHandle(_instanceId, _topic);
-        return _serviceHandle != nint.Zero && _topicHandle != nint.Zero;
+        _initialized = _serviceHandle != nint.Zero && _topicHandle != nint.Zero;
+        if (!_initialized)
+        {
+            // DdeUninitialize 一併釋放已建立的字串 handle；下次重試重新初始化。
+            _ = _native.Uninitialize(_instanceId);
+            _serviceHandle = nint.Zero;
+            _topicHandle = nint.Zero;
+            _instanceId = 0;
+        }
+
+        return _initialized;
     }
 
     private nint DdeCallback(int uType, int uFmt, nint hConv, nint hsz1, nint hsz2, nint hData, nint dwData1, nint dwData2)
