@@ -162,7 +162,7 @@ internal static class ProviderIdentityRegistration
             {
                 diagnosticCapabilityVerified = true,
                 selfTestExpired = false,
-                diagnosticCapabilityIssue = "self-test-expired",
+                diagnosticCapabilityIssue = (string?)null,
                 useScopeCapabilityVerified = false
             },
             ddeService = new

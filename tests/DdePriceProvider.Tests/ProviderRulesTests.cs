@@ -105,6 +105,9 @@ public sealed class ProviderRulesTests
         var ipc = manifest.GetProperty("ipc");
         Assert.Equal(DdePipeServer.PipeName, ipc.GetProperty("pipeName").GetString());
         Assert.Equal(1, ipc.GetProperty("protocolMajor").GetInt32());
+        var diagnostics = manifest.GetProperty("diagnostics");
+        Assert.False(diagnostics.GetProperty("selfTestExpired").GetBoolean());
+        Assert.Equal(JsonValueKind.Null, diagnostics.GetProperty("diagnosticCapabilityIssue").ValueKind);
         var dde = manifest.GetProperty("ddeService");
         var futures = DdeContractCatalog.Resolve("TXF202612", null, December10, true).Contract!;
         Assert.Equal(
